@@ -35,7 +35,7 @@ public partial class MainWindow : Window
     string _lastSearch = "";
     #endregion
 
-    public MainWindow(SettingsService settings, bool previewOnly = false)
+    public MainWindow(SettingsService settings, bool preview = false)
     {
         InitializeComponent();
         _settings = settings;
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
 
         // The preview fills the window with sample values and returns before any handler is wired.
         // The sample screen therefore never logs, saves settings or searches.
-        if (previewOnly)
+        if (preview)
         {
             txtTenant.Text = "Tenant: Contoso Ltd";
             txtAccount.Text = "Signed in: admin@contoso.example";
@@ -429,7 +429,7 @@ public partial class MainWindow : Window
         }
         // Admin accounts get an extra confirmation. Cancelling here returns before any token
         // source or busy state exists, so there is nothing to undo.
-        if (user.IsAdmin)
+        if (user.IsPrivileged)
         {
             const string text =
                 "This is an ADMIN account. Entra won't sign a single-factor passkey into one: it fails with ui_required (90084), even though the picker and the prompts all work first.\n\n" +
@@ -455,7 +455,7 @@ public partial class MainWindow : Window
         try
         {
             var made = await MakeOnKeyAsync(user);
-            Logger.Info("Key created on the key, AAGUID " + (made.AaGuid is { } g ? $"{new Guid(g)}{(Guids.TryLookup(g, out var model) ? " (" + model + ")" : "")}" : "unknown"));
+            Logger.Info("Key created on the key, AAGUID " + (made.AaGuid is { } g ? $"{new Guid(g)}{(KeyModels.TryLookup(g, out var model) ? " (" + model + ")" : "")}" : "unknown"));
             // A non-"none" attestation format while KeyOnly is ticked is reported only as a
             // warning. Registration still goes ahead with what was created.
             if (chkKeyOnly.IsChecked == true && made.AttestedFormat is not null and not "none")

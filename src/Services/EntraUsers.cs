@@ -114,7 +114,7 @@ public sealed class Fido2Policy
     public string       State                { get; init; } = "unknown";  // enabled | disabled
     public bool         Enabled              => string.Equals(State, "enabled", StringComparison.OrdinalIgnoreCase);
 
-    public bool?        SelfServiceAllowed   { get; init; }   // allowSelfServiceSecurityKeyManagement
+    public bool?        SelfServiceAllowed   { get; init; }   // isSelfServiceRegistrationAllowed
     public bool?        AttestationEnforced  { get; init; }   // isAttestationEnforced
 
     public bool         KeyRestrictionsEnforced { get; init; }

@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Text.Json;
 
@@ -31,6 +32,13 @@ public static class KeyModels
         }
         catch (Exception ex) { Helpers.Logger.Debug("Key model names not available: " + ex.Message); }
         return "unknown model";
+    }
+
+    /// <summary>The model name from the names already loaded by NameAsync; false when it isn't known yet.</summary>
+    public static bool TryLookup(string aaguid, [NotNullWhen(true)] out string? model)
+    {
+        model = null;
+        return _names?.TryGetValue(aaguid.ToLowerInvariant(), out model) == true;
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Formats.Cbor;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using DSInternals.Win32.WebAuthn;
@@ -10,6 +11,37 @@ public sealed class MadeCredential
     public byte[] Id { get; init; } = System.Array.Empty<byte>();
     public byte[] ClientData { get; init; } = System.Array.Empty<byte>();
     public byte[] AttestationObject { get; init; } = System.Array.Empty<byte>();
+
+    /// <summary>The key model's AAGUID from the authenticator data, lower-case and hyphenated as Graph writes it;
+    /// null when the attestation carries none.</summary>
+    public string? AaGuid => ReadAttestation().AaGuid;
+
+    /// <summary>The attestation statement format, such as "none" or "packed".</summary>
+    public string? AttestedFormat => ReadAttestation().Format;
+
+    private (string? Format, string? AaGuid) ReadAttestation()
+    {
+        string? format = null;
+        byte[]? authData = null;
+        try
+        {
+            var reader = new CborReader(AttestationObject, CborConformanceMode.Lax);
+            reader.ReadStartMap();
+            while (reader.PeekState() != CborReaderState.EndMap)
+            {
+                switch (reader.ReadTextString())
+                {
+                    case "fmt": format = reader.ReadTextString(); break;
+                    case "authData": authData = reader.ReadByteString(); break;
+                    default: reader.SkipValue(); break;
+                }
+            }
+        }
+        catch (Exception ex) when (ex is CborContentException or InvalidOperationException) { }
+        // rpIdHash (32 bytes), flags (1) and the counter (4) come first; the AAGUID is the next 16, in byte order.
+        var aaguid = authData is { Length: >= 53 } ? Convert.ToHexStringLower(authData, 37, 16) : null;
+        return (format, aaguid?.Insert(20, "-").Insert(16, "-").Insert(12, "-").Insert(8, "-"));
+    }
 }
 
 /// <summary>

@@ -20,7 +20,8 @@ public sealed class UpdateService
         return c;
     }
 
-    private static readonly HttpClient Http = CreateClient();
+    // Settable so a test can hand the check a stand-in for the downloads server.
+    internal static HttpClient Http { get; set; } = CreateClient();
 
     private const string LatestUrl = "https://downloads.contoso.example/passkey/latest.json";
 
@@ -178,4 +179,14 @@ public sealed class UpdateService
             catch { await Task.Delay(1000); }
         }
     }
+}
+
+/// <summary>A release offered by latest.json.</summary>
+public sealed class ReleaseInfo
+{
+    public Version Version { get; init; } = new(0, 0, 0);
+    public string Url { get; init; } = "";
+    public string Sha256 { get; init; } = "";
+    public long Size { get; init; }
+    public string Notes { get; init; } = "";
 }
