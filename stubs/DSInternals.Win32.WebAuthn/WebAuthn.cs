@@ -93,8 +93,8 @@ public sealed class WebAuthnApi
         cose.WriteInt32(1); cose.WriteInt32(2);      // kty: EC2
         cose.WriteInt32(3); cose.WriteInt32(-7);     // alg: ES256
         cose.WriteInt32(-1); cose.WriteInt32(1);     // crv: P-256
-        cose.WriteInt32(-2); cose.WriteByteString(point.X);
-        cose.WriteInt32(-3); cose.WriteByteString(point.Y);
+        cose.WriteInt32(-2); cose.WriteByteString(point.X!);
+        cose.WriteInt32(-3); cose.WriteByteString(point.Y!);
         cose.WriteEndMap();
 
         // rpIdHash (32), flags (1: UP, UV, AT), counter (4), AAGUID (16), id length (2), id, public key
