@@ -40,8 +40,8 @@ public sealed class MadeCredential
         catch (Exception ex) when (ex is CborContentException or InvalidOperationException) { }
         // rpIdHash (32 bytes), flags (1) and the counter (4) come first; with the AT flag (0x40) the AAGUID is the
         // next 16, in byte order.
-        var aaguid = authData is { Length: >= 53 } && (authData[32] & 0x40) != 0 ? Convert.ToHexStringLower(authData, 37, 16) : null;
-        return (format, aaguid?.Insert(20, "-").Insert(16, "-").Insert(12, "-").Insert(8, "-"));
+        var aaguid = authData is { Length: >= 53 } && (authData[32] & 0x40) != 0 ? new Guid(authData.AsSpan(37, 16), bigEndian: true).ToString() : null;
+        return (format, aaguid);
     }
 }
 
