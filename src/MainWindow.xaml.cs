@@ -216,7 +216,7 @@ public partial class MainWindow : Window
             // Suggestions need at least two characters and a signed-in account. Otherwise any open
             // list is closed so it cannot show results for older text.
             if (txtUpn.Text.Trim().Length >= 2 && _entra.SignedInAs is not null) _searchTimer.Start();
-            else popUsers.IsOpen = false;
+            else { popUsers.IsOpen = false; _lastSearch = ""; }
         }
         // changing the account invalidates the previous result
         if (_user is not null && !string.Equals(txtUpn.Text.Trim(), _user.UserPrincipalName, StringComparison.OrdinalIgnoreCase))
@@ -259,8 +259,8 @@ public partial class MainWindow : Window
     async Task SearchUsersAsync()
     {
         var text = txtUpn.Text.Trim();
-        // Searching the same text twice is skipped. For example, typing "ab", deleting the "b" and
-        // typing it again does not query the directory a second time.
+        // Searching the same text twice is skipped. For example, deleting the last character and
+        // typing it again before the search starts does not query the directory a second time.
         if (text.Length < 2 || text == _lastSearch || _entra.SignedInAs is null) return;
         _lastSearch = text;
         try
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
             // nothing left to choose.
             popUsers.IsOpen = hits.Count > 0 && !(hits.Count == 1 && string.Equals(hits[0].UserPrincipalName, text, StringComparison.OrdinalIgnoreCase));
         }
-        catch (Exception ex) { Logger.Debug("User search: " + ex.Message); }
+        catch (Exception ex) { Logger.Debug("User search: " + ex.Message); _lastSearch = ""; }
     }
 
     private async void Users_Pick(object sender, MouseButtonEventArgs e) => await PickUserAsync();
@@ -301,6 +301,8 @@ public partial class MainWindow : Window
 
     async Task<bool> LookUpAsync()
     {
+        // A look-up while another action runs would clear the busy state under it.
+        if (_busy) return false;
         var upn = txtUpn.Text.Trim();
         if (upn.Length == 0) { Warn("Type the user's sign-in name (UPN) first."); return false; }
         // Sign-in happens on demand here. A successful sign-in also reads the passkey policy
@@ -486,12 +488,22 @@ public partial class MainWindow : Window
             if (await ApproveKeyModelAsync(ex.Aaguid))
             {
                 Logger.Info("Key model approved: finishing on the registration just created on the key");
-                var leaf = await _entra.FinishOnExistingAsync(user, ex.Credential, keyName, pin);
-                txtResult.Text = $"Key model approved, and '{leaf.DisplayName}' registered for {user.UserPrincipalName}.";
-                boxResult.Visibility = Visibility.Visible;
-                if (_suggestedPin is not null) ClearPin();
-                await RefreshPasskeysAsync();
-                ShowUser();
+                // A failure here is reported like any other; thrown from this catch block it would
+                // escape the handler and end the app.
+                try
+                {
+                    var leaf = await _entra.FinishOnExistingAsync(user, ex.Credential, keyName, pin);
+                    txtResult.Text = $"Key model approved, and '{leaf.DisplayName}' registered for {user.UserPrincipalName}.";
+                    boxResult.Visibility = Visibility.Visible;
+                    if (_suggestedPin is not null) ClearPin();
+                    await RefreshPasskeysAsync();
+                    ShowUser();
+                }
+                catch (Exception finishEx)
+                {
+                    Logger.Error("Registration failed: " + Explain(finishEx));
+                    Warn(Explain(finishEx));
+                }
             }
         }
         catch (CreationOptionsRejectedException ex)
@@ -697,6 +709,7 @@ public partial class MainWindow : Window
 
     private async void RefreshPasskeys_Click(object sender, RoutedEventArgs e)
     {
+        if (_busy) return;
         // Refresh without a looked-up user runs a full look-up, which lists the passkeys anyway.
         if (_user is null) { await LookUpAsync(); return; }
         SetBusy(true);

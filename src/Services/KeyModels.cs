@@ -50,7 +50,9 @@ public static class KeyModels
         // Refresh from the network at most every 30 days.
         if (File.Exists(CacheFile) && File.GetLastWriteTimeUtc(CacheFile) > DateTime.UtcNow.AddDays(-30))
         {
-            return Parse(await File.ReadAllTextAsync(CacheFile));
+            // A damaged cache counts as stale, so the list is fetched again.
+            try { return Parse(await File.ReadAllTextAsync(CacheFile)); }
+            catch { }
         }
         try
         {

@@ -135,7 +135,9 @@ public sealed class UpdateService
             var actual = Convert.ToHexString(hash).ToLowerInvariant();
             if (actual != release.Sha256)
             {
-                // A mismatched download is deleted so it can never be moved into place.
+                // A mismatched download is deleted so it can never be moved into place. It is closed
+                // first, because Windows won't delete a file that is still open.
+                await stream.DisposeAsync();
                 File.Delete(incoming);
                 throw new InvalidDataException("The download didn't match the published checksum, so it wasn't installed. Try again later.");
             }
