@@ -50,6 +50,6 @@ public partial class AboutDialog : Window
             Process.Start(new ProcessStartInfo("explorer.exe", $"\"{AppPaths.Root}\"")
             { UseShellExecute = true });
         }
-        catch { MessageBox.Show("Could not open " + AppPaths.Root, "DRALATO Passkey Manager", MessageBoxButton.OK, MessageBoxImage.Warning); }
+        catch { MessageBox.Show("Could not open " + AppPaths.Root, Links.ProductName, MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
 }

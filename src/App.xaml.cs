@@ -56,7 +56,7 @@ public partial class App : Application
             Logger.Exception(args.Exception, "Unhandled on the UI thread");
             MessageBox.Show(
                 $"Something went wrong:\n\n{args.Exception.Message}\n\nThe details are in the log (Tools, Open the logs folder).",
-                "DRALATO Passkey Manager", MessageBoxButton.OK, MessageBoxImage.Error);
+                Links.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
             // Marking the exception handled keeps the app running after the message instead of
             // letting WPF end the process.
             args.Handled = true;
@@ -75,7 +75,7 @@ public partial class App : Application
             _splash?.UpdateStatus("Loading settings…");
             AppPaths.EnsureCreated();
             _settings.Load();
-            Logger.Info($"=== {"DRALATO Passkey Manager"} {Links.VersionDisplay} started ===");
+            Logger.Info($"=== {Links.ProductName} {Links.VersionDisplay} started ===");
             Logger.CleanupOldLogs(_settings.Current.KeepLogsDays);
             UpdateService.CleanUpAfterUpdateAsync();
 
@@ -106,7 +106,7 @@ public partial class App : Application
             // The main window may already be open if window.StartAsync throws; Shutdown(1) then
             // closes it as well.
             _splash?.Close();
-            MessageBox.Show($"Passkey Manager couldn't start:\n\n{ex.Message}", "DRALATO Passkey Manager",
+            MessageBox.Show($"Passkey Manager couldn't start:\n\n{ex.Message}", Links.ProductName,
                 MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown(1);
         }

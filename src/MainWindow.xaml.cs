@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         _settings = settings;
         _entra = new EntraService(settings.Current.TenantId);
-        Title = "DRALATO Passkey Manager " + Links.VersionDisplay;
+        Title = Links.ProductName + " " + Links.VersionDisplay;
         chkKeyOnly.IsChecked = settings.Current.SecurityKeyOnly;
         UpdateNameCount();
 
@@ -134,7 +134,7 @@ public partial class MainWindow : Window
     }
 
     void Warn(string message) =>
-        System.Windows.MessageBox.Show(this, message, "DRALATO Passkey Manager", MessageBoxButton.OK, MessageBoxImage.Warning);
+        System.Windows.MessageBox.Show(this, message, Links.ProductName, MessageBoxButton.OK, MessageBoxImage.Warning);
 
     static string Explain(Exception ex) => ex is GraphException g ? g.Explain() : ex.Message;
 
@@ -406,7 +406,7 @@ public partial class MainWindow : Window
     }
 
     private void WindowsKeySettings_Click(object sender, RoutedEventArgs e)
-        => Links.Open("ms-settings:signinoptions-launchsecuritykeyenrollment");
+        => Links.Open(Links.WindowsSecurityKeySettings);
 
     private void KeyName_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => UpdateNameCount();
 
@@ -665,7 +665,7 @@ public partial class MainWindow : Window
         if (ok != MessageBoxResult.Yes) return;
 
         Logger.Info("Opened Windows security key settings for a factory reset");
-        Links.Open("ms-settings:signinoptions-launchsecuritykeyenrollment");
+        Links.Open(Links.WindowsSecurityKeySettings);
 
         // With no user or no listed passkeys there is nothing to clean up on the list, so only
         // instructions are shown.
@@ -724,7 +724,7 @@ public partial class MainWindow : Window
         if (System.Windows.MessageBox.Show(this,
             $"Remove '{method.DisplayName}' ({method.Model}) from {_user.UserPrincipalName}?\n\n" +
             "The key will no longer sign them in. This can't be undone: the key would have to be registered again.",
-            "DRALATO Passkey Manager", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+            Links.ProductName, MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
         SetBusy(true);
         try
         {
@@ -746,13 +746,13 @@ public partial class MainWindow : Window
         // goes straight to CheckAsync.
         if (manual && UpdateService.ManagedByOrganisation)
         {
-            System.Windows.MessageBox.Show(this, "Updates for this app are managed by your organisation.", "DRALATO Passkey Manager");
+            System.Windows.MessageBox.Show(this, "Updates for this app are managed by your organisation.", Links.ProductName);
             return;
         }
         var release = await _updates.CheckAsync();
         if (release is null)
         {
-            if (manual) System.Windows.MessageBox.Show(this, "You have the latest version (" + Links.VersionDisplay + ").", "DRALATO Passkey Manager", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (manual) System.Windows.MessageBox.Show(this, "You have the latest version (" + Links.VersionDisplay + ").", Links.ProductName, MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
         var dlg = new UpdatePromptDialog(release) { Owner = this };
@@ -770,8 +770,8 @@ public partial class MainWindow : Window
             if (exe is null)
             {
                 splash.Close();
-                System.Windows.MessageBox.Show(this, "This copy is in a folder you can't write to, so it can't update itself. The downloads page will open: replace the EXE with the new one.", "DRALATO Passkey Manager", MessageBoxButton.OK, MessageBoxImage.Information);
-                Links.Open("https://downloads.contoso.example/passkey/");
+                System.Windows.MessageBox.Show(this, "This copy is in a folder you can't write to, so it can't update itself. The downloads page will open: replace the EXE with the new one.", Links.ProductName, MessageBoxButton.OK, MessageBoxImage.Information);
+                Links.Open(Links.Downloads);
                 return;
             }
             splash.UpdateStatus("Updated to " + release.Version.ToString(3) + ". Restarting…");
@@ -785,7 +785,7 @@ public partial class MainWindow : Window
         {
             splash.Close();
             Logger.Error("Update failed: " + ex.Message);
-            System.Windows.MessageBox.Show(this, "The update didn't install: " + ex.Message, "DRALATO Passkey Manager", MessageBoxButton.OK, MessageBoxImage.Warning);
+            System.Windows.MessageBox.Show(this, "The update didn't install: " + ex.Message, Links.ProductName, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
@@ -793,7 +793,7 @@ public partial class MainWindow : Window
 
     private async void SignIn_Click(object sender, RoutedEventArgs e)
     {
-        if (_entra.SignedInAs is not null) { System.Windows.MessageBox.Show(this, "Signed in as " + _entra.SignedInAs + ".", "DRALATO Passkey Manager"); return; }
+        if (_entra.SignedInAs is not null) { System.Windows.MessageBox.Show(this, "Signed in as " + _entra.SignedInAs + ".", Links.ProductName); return; }
         await EnsureSignedInAsync();
     }
 
@@ -843,10 +843,10 @@ public partial class MainWindow : Window
     private void OpenLogs_Click(object sender, RoutedEventArgs e)
         => Process.Start(new ProcessStartInfo("explorer.exe", "\"" + AppPaths.Logs + "\"") { UseShellExecute = true });
 
-    private void Docs_Click(object sender, RoutedEventArgs e) => Links.Open("https://docs.contoso.example/passkey/");
-    private void WhatsNew_Click(object sender, RoutedEventArgs e) => Links.Open("https://docs.contoso.example/passkey/whats-new/");
-    private void Downloads_Click(object sender, RoutedEventArgs e) => Links.Open("https://downloads.contoso.example/passkey/");
-    private void Contact_Click(object sender, RoutedEventArgs e) => Links.Open("https://www.contoso.example/contact/");
+    private void Docs_Click(object sender, RoutedEventArgs e) => Links.Open(Links.Docs);
+    private void WhatsNew_Click(object sender, RoutedEventArgs e) => Links.Open(Links.WhatsNew);
+    private void Downloads_Click(object sender, RoutedEventArgs e) => Links.Open(Links.Downloads);
+    private void Contact_Click(object sender, RoutedEventArgs e) => Links.Open(Links.Contact);
     private void About_Click(object sender, RoutedEventArgs e) { new AboutDialog { Owner = this }.ShowDialog(); }
 
     /// <summary>
