@@ -492,8 +492,8 @@ public partial class MainWindow : Window
                 // escape the handler and end the app.
                 try
                 {
-                    var leaf = await _entra.FinishOnExistingAsync(user, ex.Credential, keyName, pin);
-                    txtResult.Text = $"Key model approved, and '{leaf.DisplayName}' registered for {user.UserPrincipalName}.";
+                    var registered = await _entra.FinishOnExistingAsync(user, ex.Credential, keyName, pin);
+                    txtResult.Text = $"Key model approved, and '{registered.DisplayName}' registered for {user.UserPrincipalName}.";
                     boxResult.Visibility = Visibility.Visible;
                     if (_suggestedPin is not null) ClearPin();
                     await RefreshPasskeysAsync();
@@ -628,11 +628,11 @@ public partial class MainWindow : Window
 
         try
         {
-            var where2 = await _entra.AddKeyModelAsync(aaguid, target?.Id);
+            var addedTo = await _entra.AddKeyModelAsync(aaguid, target?.Id);
             // The in-memory profile is updated as well. A later rejection in this session then
             // won't offer the same profile again.
             if (target is not null && !target.AaGuids.Contains(aaguid)) target.AaGuids.Add(aaguid);
-            Logger.Info($"Approved {model} ({aaguid}) in {where2}");
+            Logger.Info($"Approved {model} ({aaguid}) in {addedTo}");
             // The policy is read again so the status pill and the key-model count reflect the
             // change just made.
             await CheckPolicyAsync();
