@@ -120,10 +120,10 @@ public partial class App : Application
 
     internal static void RenderToPng(Window window, string path)
     {
-        var root = (FrameworkElement)((ContentControl)window).Content!;
+        var root = (FrameworkElement)window.Content!;
         // The content is detached from the window so it can be laid out and rendered on
         // its own, without the window ever being shown.
-        ((ContentControl)window).Content = null;
+        window.Content = null;
 
         // Inside a client window the root may be see-through, and a picture you copy out of
         // the README should have its own ground under it rather than inherit the README's.

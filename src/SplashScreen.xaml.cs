@@ -12,7 +12,6 @@ public partial class SplashScreen : Window
 
         try
         {
-            var v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             txtVersion.Text = "Version " + Links.VersionDisplay;
         }
         catch
